@@ -340,7 +340,7 @@ namespace Contime.view
                 // previous task is replaced.
                 this.contextText.Text = model.DataAccess.GetLatestContext(selectedTask.Id);
                 this.contextText.Visible = true;
-                this.startStopButton.Enabled = selectedTask.Status != "Complete";
+                this.startStopButton.Enabled = selectedTask.Status != "closed";
             }
             else if (selectedTask == null && !Equals(this.taskTitleLabel.Tag, 0L))
             {

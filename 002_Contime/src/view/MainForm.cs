@@ -99,13 +99,13 @@ namespace Contime.view
             
             bool isOOC = model.CurrentState == TimeTrackerModel.AppState.OutOfContext;
             
+            // The reason is copied into the box only when it is shown on entering out of context,
+            // so typing survives the refreshes.
+            if (isOOC && !txtContext.Visible)
+                ContextText = model.OutOfContextReason; 
             // Show context textbox when Out of Context
             txtContext.Visible = isOOC;
             btnSaveContext.Visible = isOOC;
-            // The reason is copied into the box only while out of context, so typing is
-            // overwritten on each refresh in that state.
-            if (isOOC)
-                ContextText = model.OutOfContextReason; 
         }
 
         private void UpdateSummaryStats(TimeTrackerModel model)
