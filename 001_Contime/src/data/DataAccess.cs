@@ -46,10 +46,9 @@ namespace Contime.data
         {
             var tasks = new List<TaskItem>();
             using var connection = this.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = $@"SELECT t.Id, t.Description, t.Status, COALESCE(SUM({DurationSql}), 0.0)
+            using var command = Command(connection, $@"SELECT t.Id, t.Description, t.Status, COALESCE(SUM({DurationSql}), 0.0)
                 FROM Tasks t LEFT JOIN TaskTimes tt ON tt.TaskId = t.Id AND tt.EndTime IS NOT NULL
-                GROUP BY t.Id ORDER BY t.Id";
+                GROUP BY t.Id ORDER BY t.Id");
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -99,10 +98,9 @@ namespace Contime.data
         {
             var entries = new List<(DateTime Date, string Description, TimeSpan Duration)>();
             using var connection = this.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = $@"SELECT tt.StartTime, t.Description, {DurationSql}
+            using var command = Command(connection, $@"SELECT tt.StartTime, t.Description, {DurationSql}
                 FROM TaskTimes tt JOIN Tasks t ON t.Id = tt.TaskId
-                WHERE tt.EndTime IS NOT NULL ORDER BY tt.StartTime, tt.Id";
+                WHERE tt.EndTime IS NOT NULL ORDER BY tt.StartTime, tt.Id");
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -143,7 +141,7 @@ namespace Contime.data
             return connection;
         }
 
-        private SqliteCommand Command(SqliteConnection connection, string sql, (string Name, object? Value)[] parameters)
+        private static SqliteCommand Command(SqliteConnection connection, string sql, params (string Name, object? Value)[] parameters)
         {
             var command = connection.CreateCommand();
             command.CommandText = sql;
@@ -157,14 +155,14 @@ namespace Contime.data
         private void Execute(string sql, params (string Name, object? Value)[] parameters)
         {
             using var connection = this.Open();
-            using var command = this.Command(connection, sql, parameters);
+            using var command = Command(connection, sql, parameters);
             command.ExecuteNonQuery();
         }
 
         private object? Scalar(string sql, params (string Name, object? Value)[] parameters)
         {
             using var connection = this.Open();
-            using var command = this.Command(connection, sql, parameters);
+            using var command = Command(connection, sql, parameters);
             return command.ExecuteScalar();
         }
     }
