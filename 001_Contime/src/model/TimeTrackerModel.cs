@@ -138,11 +138,12 @@ namespace Contime.model
             else if (this.CurrentState == AppState.OutOfContext)
             {
                 this.EndIdleTime();
+                this.CurrentState = AppState.WorkdayActive;
                 if (this.runningTaskId != null)
                 {
                     this.StartTaskTime();
+                    this.CurrentState = AppState.TaskActive;
                 }
-                this.CurrentState = this.runningTaskId != null ? AppState.TaskActive : AppState.WorkdayActive;
             }
             else
             {
