@@ -1,8 +1,11 @@
+using System;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Contime.controller;
 using Contime.model;
 using Contime.view;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Contime.Tests
@@ -13,7 +16,7 @@ namespace Contime.Tests
         {
             foreach (Control control in parent.Controls)
             {
-                var match = control is T found && control.Text == text ? found : Find<T>(control, text);
+                var match = control is T found && control.Text.StartsWith(text) ? found : Find<T>(control, text);
                 if (match != null)
                     return match;
             }
@@ -23,7 +26,8 @@ namespace Contime.Tests
         [Fact]
         public void WindowRunsATaskThroughTheModel()
         {
-            var db = StorageTests.NewDatabase();
+            var path = Path.Combine(Path.GetTempPath(), $"contime-{Guid.NewGuid()}.db");
+            var db = StorageTests.NewDatabase(path);
             var model = new TimeTrackerModel(db);
             using var form = new MainForm();
             new TimeTrackerController(model, form);
@@ -45,6 +49,17 @@ namespace Contime.Tests
             Assert.Equal("Write tests", list.Items[0].Text);
             Assert.StartsWith("00:00:01", list.Items[0].SubItems[1].Text);
             Assert.Equal(TimeTrackerModel.AppState.WorkdayActive, model.CurrentState);
+
+            // Totals past a day keep their whole hours.
+            using (var connection = new SqliteConnection($"Data Source={path}"))
+            {
+                connection.Open();
+                new SqliteCommand("UPDATE TaskTimes SET EndTime = datetime(EndTime, '+40 hours')", connection).ExecuteNonQuery();
+            }
+            Find<TextBox>(Find<GroupBox>(form, "Create Task"), "").Text = "Review";
+            Find<Button>(form, "Add Task").PerformClick();
+            Assert.StartsWith("40:00:0", list.Items[0].SubItems[1].Text);
+            Assert.NotNull(Find<Label>(form, "This Week: 40:00:0"));
         }
     }
 }

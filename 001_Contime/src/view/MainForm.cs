@@ -308,7 +308,7 @@ namespace Contime.view
             foreach (var task in model.Tasks)
             {
                 var item = new ListViewItem(task.Name);
-                item.SubItems.Add(task.ElapsedTime.ToString(@"hh\:mm\:ss"));
+                item.SubItems.Add($"{(int)task.ElapsedTime.TotalHours:00}:{task.ElapsedTime:mm\\:ss}");
                 item.SubItems.Add(task.Status);
                 item.Tag = task.Id;
                 this.taskList.Items.Add(item);
@@ -325,22 +325,17 @@ namespace Contime.view
 
             // Update detailed task view - only if the selected task actually changed
             var selectedTask = model.SelectedTask;
-            // The title Tag caches the id currently shown. The detail area is reloaded only when
-            // that id changes, so unsaved context text survives the periodic redraws.
+            // The title Tag caches the id currently shown. The title and context text are reloaded
+            // only when that id changes, so unsaved context text survives the periodic redraws.
             if (selectedTask != null && !Equals(this.taskTitleLabel.Tag, selectedTask.Id))
             {
                 this.taskTitleLabel.Text = selectedTask.Name;
                 this.taskTitleLabel.Tag = selectedTask.Id;
                 
-                var selectedTaskEntry = model.Tasks.Find(t => t.Id == selectedTask.Id);
-                this.taskMetricsLabel.Text = $"Status: {selectedTask.Status}";
-                this.taskTotalLabel.Text = $"Task Total: {selectedTaskEntry?.ElapsedTime.ToString(@"hh\:mm\:ss") ?? "00:00:00"}";
-                
                 // Loads from storage on every change of selection; any text not yet saved for the
                 // previous task is replaced.
                 this.contextText.Text = model.DataAccess.GetLatestContext(selectedTask.Id);
                 this.contextText.Visible = true;
-                this.startStopButton.Enabled = selectedTask.Status != "closed";
             }
             else if (selectedTask == null && !Equals(this.taskTitleLabel.Tag, 0L))
             {
@@ -352,10 +347,17 @@ namespace Contime.view
                 this.contextText.Visible = false;
                 this.startStopButton.Enabled = false;
             }
+            if (selectedTask != null)
+            {
+                var selectedTaskEntry = model.Tasks.Find(t => t.Id == selectedTask.Id);
+                this.taskMetricsLabel.Text = $"Status: {selectedTask.Status}";
+                this.taskTotalLabel.Text = $"Task Total: {(selectedTaskEntry != null ? $"{(int)selectedTaskEntry.ElapsedTime.TotalHours:00}:{selectedTaskEntry.ElapsedTime:mm\\:ss}" : "00:00:00")}";
+                this.startStopButton.Enabled = selectedTask.Status != "closed";
+            }
 
             // Update day/week totals
             this.dayTotalLabel.Text = $"Day Total: {model.DayTotal:hh\\:mm\\:ss}";
-            this.weekTotalLabel.Text = $"Week Total: {model.WeekTotal:hh\\:mm\\:ss}";
+            this.weekTotalLabel.Text = $"Week Total: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
 
             bool isWorkdayActive = model.CurrentState != TimeTrackerModel.AppState.Idle;
             this.workdayTimerLabel.Visible = isWorkdayActive;
@@ -385,7 +387,7 @@ namespace Contime.view
 
             // Update day and week totals
             this.dayTotalLabel.Text = $"Day Total: {model.DayTotal:hh\\:mm\\:ss}";
-            this.weekTotalLabel.Text = $"Week Total: {model.WeekTotal:hh\\:mm\\:ss}";
+            this.weekTotalLabel.Text = $"Week Total: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
 
             // Update selected task formatting in list
             foreach (ListViewItem item in this.taskList.Items)

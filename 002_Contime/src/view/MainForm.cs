@@ -61,11 +61,11 @@ namespace Contime.view
 
         public void UpdateTimersAndState(TimeTrackerModel model)
         {
-            // The "hh" format shows only the hours part below a day; 25 hours displays as
-            // 01:00:00.
+            // The "hh" format shows only the hours part below a day; the task total, which can
+            // pass a day, counts whole hours.
             lblWorkdayTimer.Text = model.WorkdayTime.ToString(@"hh\:mm\:ss");
             lblTaskTimer.Text = model.ActiveTaskTime.ToString(@"hh\:mm\:ss");
-            lblSelectedTaskTotalTime.Text = model.SelectedTaskTotalTime.ToString(@"hh\:mm\:ss");
+            lblSelectedTaskTotalTime.Text = $"{(int)model.SelectedTaskTotalTime.TotalHours:00}:{model.SelectedTaskTotalTime:mm\\:ss}";
             lblStatus.Text = GetStatusText(model.CurrentState);
             lblStatus.ForeColor = GetStatusColor(model.CurrentState);
             
@@ -111,9 +111,9 @@ namespace Contime.view
         private void UpdateSummaryStats(TimeTrackerModel model)
         {
             // Escaped colons let the TimeSpan custom format work inside the interpolated string;
-            // 26h30m shows as 02:30:00.
+            // the week counts whole hours, so 40 hours shows as 40:00:00.
             lblDayTotal.Text = $"Today: {model.DayTotal:hh\\:mm\\:ss}";
-            lblWeekTotal.Text = $"This Week: {model.WeekTotal:hh\\:mm\\:ss}";
+            lblWeekTotal.Text = $"This Week: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
         }
 
         private void LstTasks_SelectedIndexChanged(object sender, EventArgs e)
@@ -155,7 +155,7 @@ namespace Contime.view
             {
                 var item = new ListViewItem(new[] { 
                     task.Name, 
-                    task.ElapsedTime.ToString(@"hh\:mm\:ss"), 
+                    $"{(int)task.ElapsedTime.TotalHours:00}:{task.ElapsedTime:mm\\:ss}", 
                     task.Status 
                 });
                 item.Tag = task.Id;
