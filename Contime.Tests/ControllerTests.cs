@@ -16,7 +16,7 @@ namespace Contime.Tests
         {
             foreach (Control control in parent.Controls)
             {
-                var match = control is T found && control.Text.StartsWith(text) ? found : Find<T>(control, text);
+                var match = control is T found && control.Text == text ? found : Find<T>(control, text);
                 if (match != null)
                     return match;
             }
@@ -54,12 +54,12 @@ namespace Contime.Tests
             using (var connection = new SqliteConnection($"Data Source={path}"))
             {
                 connection.Open();
-                new SqliteCommand("UPDATE TaskTimes SET EndTime = datetime(EndTime, '+40 hours')", connection).ExecuteNonQuery();
+                new SqliteCommand("UPDATE TaskTimes SET EndTime = strftime('%Y-%m-%d %H:%M:%f', StartTime, '+40 hours')", connection).ExecuteNonQuery();
             }
             Find<TextBox>(Find<GroupBox>(form, "Create Task"), "").Text = "Review";
             Find<Button>(form, "Add Task").PerformClick();
-            Assert.StartsWith("40:00:0", list.Items[0].SubItems[1].Text);
-            Assert.NotNull(Find<Label>(form, "This Week: 40:00:0"));
+            Assert.Equal("40:00:00", list.Items[0].SubItems[1].Text);
+            Assert.NotNull(Find<Label>(form, "This Week: 40:00:00"));
         }
     }
 }

@@ -349,9 +349,9 @@ namespace Contime.view
             }
             if (selectedTask != null)
             {
-                var selectedTaskEntry = model.Tasks.Find(t => t.Id == selectedTask.Id);
+                var selectedTaskTime = model.Tasks.Find(t => t.Id == selectedTask.Id)?.ElapsedTime ?? TimeSpan.Zero;
                 this.taskMetricsLabel.Text = $"Status: {selectedTask.Status}";
-                this.taskTotalLabel.Text = $"Task Total: {(selectedTaskEntry != null ? $"{(int)selectedTaskEntry.ElapsedTime.TotalHours:00}:{selectedTaskEntry.ElapsedTime:mm\\:ss}" : "00:00:00")}";
+                this.taskTotalLabel.Text = $"Task Total: {(int)selectedTaskTime.TotalHours:00}:{selectedTaskTime:mm\\:ss}";
                 this.startStopButton.Enabled = selectedTask.Status != "closed";
             }
 
