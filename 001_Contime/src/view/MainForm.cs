@@ -72,7 +72,7 @@ namespace Contime.view
 
             // SizeChanged is also subscribed inside InitializeComponents, so each resize runs
             // ArrangeLayout twice; the layout is idempotent, so the second pass changes nothing.
-            this.SizeChanged += (This, args) => this.ArrangeLayout();
+            this.SizeChanged += (sender, args) => this.ArrangeLayout();
             // A first pass is needed because SizeChanged may not fire before the form is shown.
             this.ArrangeLayout();
         }
@@ -153,9 +153,9 @@ namespace Contime.view
             this.Controls.Add(bottomPanel);
 
             // --- Wire up events ---
-            this.workdayButton.Click += (This, args) => this.WorkdayStartStopClicked?.Invoke();
-            this.addButton.Click += (This, args) => this.AddTaskClicked?.Invoke();
-            this.taskList.SelectedIndexChanged += (This, args) => {
+            this.workdayButton.Click += (sender, args) => this.WorkdayStartStopClicked?.Invoke();
+            this.addButton.Click += (sender, args) => this.AddTaskClicked?.Invoke();
+            this.taskList.SelectedIndexChanged += (sender, args) => {
                 // Clearing the list in UpdateView and deselecting both raise SelectedIndexChanged
                 // with no selection, so this guard keeps an empty selection from being reported as
                 // a task.
@@ -167,11 +167,11 @@ namespace Contime.view
                     this.TaskSelected?.Invoke(taskId);
                 }
             };
-            this.startStopButton.Click += (This, args) => this.TaskStartStopClicked?.Invoke();
-            this.outOfContextButton.Click += (This, args) => this.GoOutOfContextClicked?.Invoke();
-            this.saveContextButton.Click += (This, args) => this.SaveContextClicked?.Invoke();
-            this.toggleStatusButton.Click += (This, args) => this.ToggleTaskStatusClicked?.Invoke();
-            this.SizeChanged += (This, args) => this.ArrangeLayout();
+            this.startStopButton.Click += (sender, args) => this.TaskStartStopClicked?.Invoke();
+            this.outOfContextButton.Click += (sender, args) => this.GoOutOfContextClicked?.Invoke();
+            this.saveContextButton.Click += (sender, args) => this.SaveContextClicked?.Invoke();
+            this.toggleStatusButton.Click += (sender, args) => this.ToggleTaskStatusClicked?.Invoke();
+            this.SizeChanged += (sender, args) => this.ArrangeLayout();
 
             // The panel is passed in directly because this first pass runs before any lookup by
             // name has been needed.
