@@ -187,7 +187,7 @@ namespace Contime.view
             int padding = 10;
             
             // Layout controls from the bottom up so they don't overlap
-            bottomPanel ??= (Panel)Controls.Find("bottomPanel", true)[0] ?? new Panel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(10) };
+            bottomPanel ??= (Panel)Controls.Find("bottomPanel", true)[0] ?? new Panel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(padding) };
             
             // Ensure bottom panel is docked to bottom
             bottomPanel.Dock = DockStyle.Bottom;
@@ -224,7 +224,7 @@ namespace Contime.view
 
             // The status toolbar has no field of its own, so it is reached through the button's
             // Owner.
-            var toolbar = (ToolStrip)this.toggleStatusButton.Owner;
+            var toolbar = this.toggleStatusButton.Owner;
             toolbar.Location = new Point(padding, this.taskTitleLabel.Bottom + padding);
 
             this.taskMetricsLabel.Location = new Point(padding, toolbar.Bottom + padding);

@@ -225,7 +225,7 @@ namespace Contime.view
             this.StartPosition = FormStartPosition.CenterScreen;
             this.BackColor = Color.FromArgb(45, 45, 48);
             this.ForeColor = Color.White;
-            this.Font = new Font("Segoe UI", 10F, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
+            this.Font = new Font("Segoe UI", 10F, FontStyle.Regular, GraphicsUnit.Point, 0);
 
             // Status Label
             var lblStatusHeader = new Label { Text = "Current Status", Location = new Point(20, 20), AutoSize = true };
