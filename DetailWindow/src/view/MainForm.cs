@@ -308,7 +308,7 @@ namespace Contime.view
             foreach (var task in model.Tasks)
             {
                 var item = new ListViewItem(task.Name);
-                item.SubItems.Add($"{(int)task.ElapsedTime.TotalHours:00}:{task.ElapsedTime:mm\\:ss}");
+                item.SubItems.Add(WholeHours(task.ElapsedTime));
                 item.SubItems.Add(task.Status);
                 item.Tag = task.Id;
                 this.taskList.Items.Add(item);
@@ -349,15 +349,14 @@ namespace Contime.view
             }
             if (selectedTask != null)
             {
-                var selectedTaskTime = model.Tasks.Find(t => t.Id == selectedTask.Id)?.ElapsedTime ?? TimeSpan.Zero;
                 this.taskMetricsLabel.Text = $"Status: {selectedTask.Status}";
-                this.taskTotalLabel.Text = $"Task Total: {(int)selectedTaskTime.TotalHours:00}:{selectedTaskTime:mm\\:ss}";
+                this.taskTotalLabel.Text = $"Task Total: {WholeHours(selectedTask.ElapsedTime)}";
                 this.startStopButton.Enabled = selectedTask.Status != "closed";
             }
 
             // Update day/week totals
             this.dayTotalLabel.Text = $"Day Total: {model.DayTotal:hh\\:mm\\:ss}";
-            this.weekTotalLabel.Text = $"Week Total: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
+            this.weekTotalLabel.Text = $"Week Total: {WholeHours(model.WeekTotal)}";
 
             bool isWorkdayActive = model.CurrentState != TimeTrackerModel.AppState.Idle;
             this.workdayTimerLabel.Visible = isWorkdayActive;
@@ -387,7 +386,7 @@ namespace Contime.view
 
             // Update day and week totals
             this.dayTotalLabel.Text = $"Day Total: {model.DayTotal:hh\\:mm\\:ss}";
-            this.weekTotalLabel.Text = $"Week Total: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
+            this.weekTotalLabel.Text = $"Week Total: {WholeHours(model.WeekTotal)}";
 
             // Update selected task formatting in list
             foreach (ListViewItem item in this.taskList.Items)
@@ -404,6 +403,11 @@ namespace Contime.view
                 }
             }
         }
+
+        /// <summary>
+        /// Totals that can pass a day count whole hours, so 26 hours shows as 26:00:00.
+        /// </summary>
+        private static string WholeHours(TimeSpan time) => $"{(int)time.TotalHours:00}:{time:mm\\:ss}";
 
         protected override void Dispose(bool disposing)
         {

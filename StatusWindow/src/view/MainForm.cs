@@ -65,7 +65,7 @@ namespace Contime.view
             // pass a day, counts whole hours.
             lblWorkdayTimer.Text = model.WorkdayTime.ToString(@"hh\:mm\:ss");
             lblTaskTimer.Text = model.ActiveTaskTime.ToString(@"hh\:mm\:ss");
-            lblSelectedTaskTotalTime.Text = $"{(int)model.SelectedTaskTotalTime.TotalHours:00}:{model.SelectedTaskTotalTime:mm\\:ss}";
+            lblSelectedTaskTotalTime.Text = WholeHours(model.SelectedTaskTotalTime);
             lblStatus.Text = GetStatusText(model.CurrentState);
             lblStatus.ForeColor = GetStatusColor(model.CurrentState);
             
@@ -113,7 +113,7 @@ namespace Contime.view
             // Escaped colons let the TimeSpan custom format work inside the interpolated string;
             // the week counts whole hours, so 40 hours shows as 40:00:00.
             lblDayTotal.Text = $"Today: {model.DayTotal:hh\\:mm\\:ss}";
-            lblWeekTotal.Text = $"This Week: {(int)model.WeekTotal.TotalHours:00}:{model.WeekTotal:mm\\:ss}";
+            lblWeekTotal.Text = $"This Week: {WholeHours(model.WeekTotal)}";
         }
 
         private void LstTasks_SelectedIndexChanged(object sender, EventArgs e)
@@ -155,7 +155,7 @@ namespace Contime.view
             {
                 var item = new ListViewItem(new[] { 
                     task.Name, 
-                    $"{(int)task.ElapsedTime.TotalHours:00}:{task.ElapsedTime:mm\\:ss}", 
+                    WholeHours(task.ElapsedTime), 
                     task.Status 
                 });
                 item.Tag = task.Id;
@@ -171,6 +171,9 @@ namespace Contime.view
             }
             lstTasks.SelectedIndexChanged += LstTasks_SelectedIndexChanged;
         }
+
+        // Totals that can pass a day count whole hours, so 26 hours shows as 26:00:00.
+        private static string WholeHours(TimeSpan time) => $"{(int)time.TotalHours:00}:{time:mm\\:ss}";
 
         private string GetStatusText(TimeTrackerModel.AppState state) => state switch
         {
